@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using Rice;
+
+namespace Cooker
+{
+	public class ClosingEventManager : IEventManager
+	{
+		private readonly List<HandlerExecutor> HandlerExecutors =
+			new List<HandlerExecutor>();
+		private Task CurrentTask = null;
+		public void Attach(HandlerExecutor Executor)
+		{
+			if (!HandlerExecutors.Contains(Executor)) {
+				HandlerExecutors.Add(Executor);
+				if (HandlerExecutors.Count == 1) {
+					App.MainWindow.Dispatcher.Invoke(() => {
+						App.MainWindow.Closing += EventHandler;
+					});
+				}
+			}
+		}
+		public void Detach(HandlerExecutor Executor)
+		{
+			HandlerExecutors.Remove(Executor);
+			if (HandlerExecutors.Count == 0) {
+				App.MainWindow.Dispatcher.Invoke(() => {
+					App.MainWindow.Closing -= EventHandler;
+				});
+				CurrentTask = null;
+			}
+		}
+		public void DetachAll()
+		{
+			foreach (var x in HandlerExecutors) {
+				x.Stop();
+			}
+			HandlerExecutors.Clear();
+			App.MainWindow.Dispatcher.Invoke(() => {
+				App.MainWindow.Closing -= EventHandler;
+			});
+			CurrentTask = null;
+		}
+		private bool cancel;
+		private void EventHandler(object sender, CancelEventArgs cea)
+		{
+			if ((CurrentTask != null) && !CurrentTask.IsCompleted) {
+				return;
+			} else {
+				cea.Cancel = true;
+				App.MainWindow.Dispatcher.Invoke(() => {
+					App.MainWindow.Closing -= EventHandler;
+					App.MainWindow.Closing += EventHandlerForCancel;
+				});
+				CurrentTask = Task.Run(() => {
+					cancel = false;
+					foreach (var x in HandlerExecutors) {
+						var args = new Dictionary<String, Rtype>()
+						{
+							{"Sender", Rwindow.GetSingleton()},
+							{"Switch", x.Switch},
+							{"Cancel", new Rbool(cancel)}
+						};
+						if (x.IsEnabled) {
+							x.HandlerBehavior(new Rdictionary(args, "", true));
+							cancel = (bool)(Rbool)args["Cancel"];
+						}
+					}
+					App.MainWindow.Dispatcher.Invoke(() => {
+						App.MainWindow.Close();
+					});
+				});
+			}
+		}
+		private void EventHandlerForCancel(object sender, CancelEventArgs cea)
+		{
+			cea.Cancel = cancel;
+			App.MainWindow.Dispatcher.Invoke(() => {
+				App.MainWindow.Closing -= EventHandlerForCancel;
+				App.MainWindow.Closing += EventHandler;
+			});
+		}
+	}
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Rice;
+
+namespace Cooker
+{
+	public class DeactivatedEventManager : IEventManager
+	{
+		private readonly List<HandlerExecutor> HandlerExecutors =
+			new List<HandlerExecutor>();
+		private Task CurrentTask = null;
+		public void Attach(HandlerExecutor Executor)
+		{
+			if (!HandlerExecutors.Contains(Executor)) {
+				HandlerExecutors.Add(Executor);
+				if (HandlerExecutors.Count == 1) {
+					App.MainWindow.Dispatcher.Invoke(() => {
+						App.MainWindow.Deactivated += EventHandler;
+					});
+				}
+			}
+		}
+		public void Detach(HandlerExecutor Executor)
+		{
+			HandlerExecutors.Remove(Executor);
+			if (HandlerExecutors.Count == 0) {
+				App.MainWindow.Dispatcher.Invoke(() => {
+					App.MainWindow.Deactivated -= EventHandler;
+				});
+				CurrentTask = null;
+			}
+		}
+		public void DetachAll()
+		{
+			foreach (var x in HandlerExecutors) {
+				x.Stop();
+			}
+			HandlerExecutors.Clear();
+			App.MainWindow.Dispatcher.Invoke(() => {
+				App.MainWindow.Deactivated -= EventHandler;
+			});
+			CurrentTask = null;
+		}
+		private void EventHandler(object sender, EventArgs e)
+		{
+			if ((CurrentTask != null) && !CurrentTask.IsCompleted) {
+				return;
+			} else {
+				CurrentTask = Task.Run(() => {
+					foreach (var x in HandlerExecutors) {
+						var args = new Dictionary<String, Rtype>()
+						{
+							{"Sender", Rwindow.GetSingleton()},
+							{"Switch", x.Switch}
+						};
+						if (x.IsEnabled) {
+							x.HandlerBehavior(new Rdictionary(args, "", true));
+						}
+					}
+				});
+			}
+		}
+	}
+}

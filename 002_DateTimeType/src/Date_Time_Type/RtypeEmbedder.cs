@@ -1,0 +1,9 @@
+using System;
+
+using Rice;
+
+public class RtypeEmbedder : IEmbedPrototype {
+    public void Embed(String path) {
+        RiceManager.AddBuiltIn(Rdatetime.TYPENAME, new PlainProtoTypeGetter(Rdatetime.InstanceGetter));
+    }
+}
