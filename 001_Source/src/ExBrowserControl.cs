@@ -651,7 +651,7 @@ namespace Cooker
         #region ユーザーコントロールの動作
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Key key = e.Key;
+            Key key = e.Key == Key.System ? e.SystemKey : e.Key;
             ModifierKeys keyModifiers = Keyboard.Modifiers;
 
             if ((keyModifiers & ModifierKeys.Alt) == ModifierKeys.Alt)

@@ -244,6 +244,22 @@ namespace Cooker
                 timer.Stop();
             }
         }
+        // Kept out of the handler task, so that a tick needs no window library until there is an error to show.
+        private void ShowErrorMessages()
+        {
+            MessageManager mm1 = new MessageManager
+            (
+                errorMessagesForGetter,
+                MessageBoxButton.OK
+            );
+            mm1.ShowModal
+            (
+                true,
+                MessageBoxImage.Exclamation,
+                ""
+            );
+        }
+
         private void Timer_Tick(object sender, ElapsedEventArgs e)
         {
             if ( (currentTask!=null) && !currentTask.IsCompleted)
@@ -295,17 +311,7 @@ namespace Cooker
                                                 errorMessagesForGetter.Add("");
                                                 errorMessagesForGetter.Add(RiceManager.GetMessage("Cooker_Rtimer02"));
                                             }
-                                            MessageManager mm1 = new MessageManager
-                                            (
-                                                errorMessagesForGetter,
-                                                MessageBoxButton.OK
-                                            );
-                                            mm1.ShowModal
-                                            (
-                                                true,
-                                                MessageBoxImage.Exclamation,
-                                                ""
-                                            );
+                                            ShowErrorMessages();
                                         }
                                     }
                                     else

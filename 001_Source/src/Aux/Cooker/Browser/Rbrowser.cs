@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 using System.Threading.Tasks;
-using Execution;
 using Point = System.Windows.Point;
 
 namespace Cooker
