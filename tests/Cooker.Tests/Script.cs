@@ -5,12 +5,13 @@ using Rice;
 
 namespace Cooker.Tests
 {
-    // Runs a .cook script the way Cooker does: libraries registered from dlls/, then start().
+    // Runs a .cook script the way the example host does: Cooker's messages and built-in classes
+    // registered as App.Main registers them, the libraries from dlls/, then start().
     public static class Script
     {
         static Script()
         {
-            RiceManager.RegisterClasses(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dlls"));
+            CookerExample.Program.Register(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "dlls"));
         }
 
         public static string Dir()
@@ -20,7 +21,7 @@ namespace Cooker.Tests
             return dir;
         }
 
-        // The body goes into "open method TYPE start()" of class main.
+        // The body goes into "open method TYPE start()" of class main; members go beside it.
         public static Rtype Run(string type, string body, string members = "")
         {
             string path = Path.Combine(Dir(), "test.cook");
@@ -28,9 +29,15 @@ namespace Cooker.Tests
             return new RiceManager(path).Invoke("start()", new Queue<Rtype>());
         }
 
-        public static T Fails<T>(string body) where T : Exception
+        public static T Fails<T>(string body, string members = "") where T : Exception
         {
-            return Xunit.Assert.Throws<T>(() => Run("void", body));
+            return Xunit.Assert.Throws<T>(() => Run("void", body, members));
         }
+
+        public static string Text(Rtype r) { return (Rstring)r; }
+        public static int Int(Rtype r) { return (Rint)r; }
+        public static double Real(Rtype r) { return (Rreal)r; }
+        public static bool Bool(Rtype r) { return (Rbool)r; }
+        public static List<Rtype> List(Rtype r) { return (List<Rtype>)(Rlist)r; }
     }
 }
