@@ -12,8 +12,6 @@ namespace Cooker.Tests
     // Jobs 16-19: Cooker's built-in classes that need no window, registered as App.Main registers them.
     public class BuiltInTests
     {
-        static Dictionary<string, Rtype> Entries(Rtype r) { return (Rdictionary)r; }
-
         [Fact]
         public void TimerHandlerRunsWithTimerInItsDictionary()
         {

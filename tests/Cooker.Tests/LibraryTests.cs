@@ -11,8 +11,6 @@ namespace Cooker.Tests
     // Jobs 20-26: the embedded-class libraries, loaded from dlls/ and used from a .cook script.
     public class LibraryTests
     {
-        static Dictionary<string, Rtype> Entries(Rtype r) { return (Rdictionary)r; }
-
         [Fact]
         public void DatetimeReadsItsParts()
         {

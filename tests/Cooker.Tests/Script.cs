@@ -39,5 +39,6 @@ namespace Cooker.Tests
         public static double Real(Rtype r) { return (Rreal)r; }
         public static bool Bool(Rtype r) { return (Rbool)r; }
         public static List<Rtype> List(Rtype r) { return (List<Rtype>)(Rlist)r; }
+        public static Dictionary<string, Rtype> Entries(Rtype r) { return (Rdictionary)r; }
     }
 }
