@@ -120,7 +120,6 @@ namespace Rice
                 case "real": return new Rreal(0.0);
                 case "bool": return new Rbool(false);
                 case "string": return new Rstring("");
-                case "pair": return new Rpair();
             }
             if (type == "list" || type.StartsWith("list{"))
             {
@@ -150,12 +149,12 @@ namespace Rice
                 return Create(def, args);
             }
             PlainProtoTypeGetter getter = RiceManager.BuiltIn(type);
-            if (getter == null)
-            {
-                return args.Count == 0 ? Default(type, false) : throw Missing("fitter", Default(type, false), Signature.Of(type, args));
-            }
-            Rtype obj = getter()._replica(this);
+            Rtype obj = getter != null ? getter()._replica(this) : Default(type, false);
             string signature = Signature.Of(type, args);
+            if (getter == null && args.Count == 0)
+            {
+                return obj;
+            }
             if (!obj._fitter(signature, this, new Queue<Rtype>(args)))
             {
                 throw Missing("fitter", obj, signature);
