@@ -221,10 +221,14 @@ namespace Cooker
 					return new Rreal(dipScreenCoordinate.X);
 				}
 				case "Height": {
-					return new Rreal(this.WebView2.ActualHeight);
+					return new Rreal(this.Dispatcher.Invoke<double>(() => {
+						return this.WebView2.ActualHeight;
+					}));
 				}
 				case "Width": {
-					return new Rreal(this.WebView2.ActualWidth);
+					return new Rreal(this.Dispatcher.Invoke<double>(() => {
+						return this.WebView2.ActualWidth;
+					}));
 				}
 				case "IsMain": {
 					return new Rbool(this.ExBrowserControl.IsMain);
