@@ -190,6 +190,11 @@ return d;"));
             var end = Fails<RtypeException>("reader r = new reader(\"" + dir + "/eof.txt\");\nr.ReadLine();\nr.ReadLine();");
             Assert.Equal("End of file.", end.Message);
             Assert.Equal("", Text(Run("string", "reader r = new reader(\"" + dir + "/eof.txt\");\nr.ReadLine();\nreturn r.Peek();")));
+            File.WriteAllText(Path.Combine(dir, "rice.txt"), "\U0001F35A!");
+            var rice = Entries(Run("dictionary", "reader r = new reader(\"" + dir + "/rice.txt\");\ndictionary d = new dictionary();\nd.peek = r.Peek();\nd.read = r.Read();\nd.next = r.Read();\nreturn d;"));
+            Assert.Equal("\uD83C", Text(rice["peek"]));
+            Assert.Equal("\U0001F35A", Text(rice["read"]));
+            Assert.Equal("!", Text(rice["next"]));
 
             var d = Entries(Run("dictionary", @"
 writer w = new writer(""" + dir + @"/a.txt"", true);

@@ -103,7 +103,7 @@ public class Rreader : Rtype
 			{
 				return new Rstring();
 			}
-			return new Rstring(char.ConvertFromUtf32(c));
+			return new Rstring(((char)c).ToString());
 		}
 		case "Read()":
 		{
@@ -112,7 +112,11 @@ public class Rreader : Rtype
 			{
 				throw vm.GetRtypeException(RiceManager.SetMessage("Rise-Rfilereader01", "End of file."));
 			}
-			return new Rstring(char.ConvertFromUtf32(c));
+			if (char.IsHighSurrogate((char)c) && char.IsLowSurrogate((char)this._sr.Peek()))
+			{
+				return new Rstring(new string(new char[] { (char)c, (char)this._sr.Read() }));
+			}
+			return new Rstring(((char)c).ToString());
 		}
 		case "ReadLine()":
 		{
