@@ -65,7 +65,10 @@ namespace Cooker
 
                     WebClient wc = new WebClient();
                     Stream sm = wc.OpenRead(u);
-                    _bmp = new Bitmap(sm);
+                    MemoryStream ms = new MemoryStream();
+                    sm.CopyTo(ms);
+                    ms.Position = 0;
+                    _bmp = new Bitmap(ms);
                     sm.Dispose();
                     wc.Dispose();
                     return true;

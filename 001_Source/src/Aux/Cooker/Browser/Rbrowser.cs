@@ -404,7 +404,7 @@ namespace Cooker
 							return this.WebView2.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms);
 						});
 						task.Wait();
-						var bitmap = new Bitmap(ms);
+						var bitmap = new Bitmap(new MemoryStream(ms.ToArray()));
 						
 						return new Rbitmap(bitmap);
 					}
