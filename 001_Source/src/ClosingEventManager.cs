@@ -58,7 +58,7 @@ namespace Cooker
 				});
 				CurrentTask = Task.Run(() => {
 					cancel = false;
-					foreach (var x in HandlerExecutors) {
+					foreach (var x in HandlerExecutors.ToList()) {
 						var args = new Dictionary<String, Rtype>()
 						{
 							{"Sender", Rwindow.GetSingleton()},
@@ -71,6 +71,7 @@ namespace Cooker
 						}
 					}
 					App.MainWindow.Dispatcher.Invoke(() => {
+						CurrentTask = null;
 						App.MainWindow.Close();
 					});
 				});
@@ -78,6 +79,10 @@ namespace Cooker
 		}
 		private void EventHandlerForCancel(object sender, CancelEventArgs cea)
 		{
+			if (CurrentTask != null) {
+				cea.Cancel = true;
+				return;
+			}
 			cea.Cancel = cancel;
 			App.MainWindow.Dispatcher.Invoke(() => {
 				App.MainWindow.Closing -= EventHandlerForCancel;
