@@ -49,7 +49,7 @@ namespace Cooker
 				return;
 			} else {
 				CurrentTask = Task.Run(() => {
-					foreach (var x in HandlerExecutors) {
+					foreach (var x in HandlerExecutors.ToList()) {
 						var args = new Dictionary<String, Rtype>()
 						{
 							{"Sender", Rwindow.GetSingleton()},

@@ -59,7 +59,7 @@ namespace Cooker
 				return;
 			} else {
 				CurrentTask = Task.Run(() => {
-					foreach (var x in HandlerExecutors) {
+					foreach (var x in HandlerExecutors.ToList()) {
 						Dictionary<String, Rtype> args = null;
 						Browser.Dispatcher.Invoke(() => {   
 							args = new Dictionary<String, Rtype>()

@@ -69,7 +69,7 @@ namespace Cooker
 				});
 				CurrentTask = Task.Run(() => {
 					cancel = false;
-					foreach (var x in HandlerExecutors) {
+					foreach (var x in HandlerExecutors.ToList()) {
 						Dictionary<String, Rtype> args = null;
 						Browser.Dispatcher.Invoke(() => {   
 							args = new Dictionary<String, Rtype>()
