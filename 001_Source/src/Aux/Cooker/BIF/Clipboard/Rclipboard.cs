@@ -58,9 +58,9 @@ namespace Cooker
             switch (signature)
             {
                 case "ContainsText":
-                    return new Rbool(Clipboard.ContainsText());
+                    return new Rbool(App.MainWindow.Dispatcher.Invoke<bool>(() => Clipboard.ContainsText()));
                 case "ContainsImage":
-                    return new Rbool(Clipboard.ContainsImage());
+                    return new Rbool(App.MainWindow.Dispatcher.Invoke<bool>(() => Clipboard.ContainsImage()));
                 default: break;
             }
             return null;
@@ -76,7 +76,7 @@ namespace Cooker
                     return new Rvoid();
                 }
                 case "GetText()": {
-                    if (Clipboard.ContainsText())
+                    if (App.MainWindow.Dispatcher.Invoke<bool>(() => Clipboard.ContainsText()))
                     {
                         string res = App.MainWindow.Dispatcher.Invoke<string>(() => {
                             return Clipboard.GetText();
@@ -93,7 +93,7 @@ namespace Cooker
                     return new Rvoid();
                 }
                 case "GetImage()": {
-                    if (Clipboard.ContainsImage()) {
+                    if (App.MainWindow.Dispatcher.Invoke<bool>(() => Clipboard.ContainsImage())) {
                         Bitmap res = App.MainWindow.Dispatcher.Invoke<Bitmap>(() => {
                             return this.GetBitmap(Clipboard.GetImage());
                         });
