@@ -1,7 +1,7 @@
 using System;
 using Rice;
 
-public class RtypeEmbedder : Rice.IEmbedPrototype
+public class RencoderEmbedder : Rice.IEmbedPrototype
 {
     public void Embed(String path)
     {

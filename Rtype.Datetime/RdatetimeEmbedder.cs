@@ -2,7 +2,7 @@ using System;
 
 using Rice;
 
-public class RtypeEmbedder : IEmbedPrototype {
+public class RdatetimeEmbedder : IEmbedPrototype {
     public void Embed(String path) {
         RiceManager.AddBuiltIn(Rdatetime.TYPENAME, new PlainProtoTypeGetter(Rdatetime.InstanceGetter));
     }
