@@ -77,7 +77,7 @@ public class Rreader : Rtype
 		{
 		case "EndOfStream": // .NET プロパティ流
 			return new Rbool((bool)this._sr.EndOfStream);
-		case "EOF": // Rise 独自名
+		case "EOF": // Rice 独自名
 			return new Rbool((bool)this._sr.EndOfStream);
 		}
 		return null;

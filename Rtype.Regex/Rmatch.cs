@@ -28,7 +28,7 @@ public class Rmatch : Rtype
 		_typename = TYPENAME;
 		_match = ma;
 	}
-	#region "reptile/prototype bureaucracy"
+	#region "Rice/prototype bureaucracy"
 
 	/// <summary>InstanceGetter method for prototype system.</summary>
 	public static Rtype InstanceGetter()
@@ -52,7 +52,7 @@ public class Rmatch : Rtype
 	/// Called when proto is fitting a match
 	/// </summary>
 	/// <param name="signature">match signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="argqueue">constructor arguments</param>
 	public override bool _fitter(string signature, VirtualMachine vm, Queue<Rtype> argqueue)
 	{
@@ -64,7 +64,7 @@ public class Rmatch : Rtype
 	/// Called when proto is setting a property
 	/// </summary>
 	/// <param name="signature">setter signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="arg">property value</param>
 	public override bool _setter(string signature, VirtualMachine vm, Rtype arg)
 	{
@@ -77,7 +77,7 @@ public class Rmatch : Rtype
 	/// Called when proto is getting a property
 	/// </summary>
 	/// <param name="signature">getter signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	public override Rtype _getter(string signature, VirtualMachine vm)
 	{
 		switch (signature)
@@ -101,7 +101,7 @@ public class Rmatch : Rtype
 	/// Called when proto is invoking a method
 	/// </summary>
 	/// <param name="signature">method signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="argqueue">method arguments</param>
 	public override Rtype _method(string signature, VirtualMachine vm, Queue<Rtype> argqueue)
 	{

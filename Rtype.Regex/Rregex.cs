@@ -20,7 +20,7 @@ public class Rregex : Rtype
 		_typename = TYPENAME;
 	}
 
-	#region "reptile/prototype bureaucracy"
+	#region "Rice/prototype bureaucracy"
 
 	/// <summary>InstanceGetter method for prototype system.</summary>
 	public static Rtype InstanceGetter()
@@ -44,7 +44,7 @@ public class Rregex : Rtype
 	/// Called when proto is fitting an regex
 	/// </summary>
 	/// <param name="signature">constructor signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="argqueue">constructor arguments</param>
 	public override bool _fitter(string signature, VirtualMachine vm, Queue<Rtype> argqueue)
 	{
@@ -61,7 +61,7 @@ public class Rregex : Rtype
 	/// Called when proto is setting a property
 	/// </summary>
 	/// <param name="signature">setter signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="arg">property value</param>
 	public override bool _setter(string signature, VirtualMachine vm, Rtype arg)
 	{
@@ -72,7 +72,7 @@ public class Rregex : Rtype
 	/// Called when proto is getting a property
 	/// </summary>
 	/// <param name="signature">getter signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	public override Rtype _getter(string signature, VirtualMachine vm)
 	{
 		return null;
@@ -82,7 +82,7 @@ public class Rregex : Rtype
 	/// Called when proto is invoking a method
 	/// </summary>
 	/// <param name="signature">method signature</param>
-	/// <param name="vm">Reptile virtual machine</param>
+	/// <param name="vm">Rice virtual machine</param>
 	/// <param name="argqueue">method arguments</param>
 	public override Rtype _method(string signature, VirtualMachine vm, Queue<Rtype> argqueue)
 	{
