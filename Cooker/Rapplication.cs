@@ -8,7 +8,7 @@ namespace Cooker
 {
     public class Rapplication : Rtype
     {
-        public new const string TYPENAME = "application";
+        public const string TYPENAME = "application";
         static Rapplication Singleton;
 
         readonly Rdictionary Depot = new Rdictionary();
@@ -20,7 +20,7 @@ namespace Cooker
 
         public static Rapplication GetSingleton()
         {
-            if ((object)Singleton == null)
+            if (Singleton == null)
             {
                 Singleton = new Rapplication();
             }

@@ -11,7 +11,7 @@ namespace Cooker
 {
     public class Rbitmap : Rtype
     {
-        public new const string TYPENAME = "bitmap";
+        public const string TYPENAME = "bitmap";
 
         Bitmap _bmp = null;
 

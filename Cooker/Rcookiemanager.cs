@@ -21,7 +21,7 @@ namespace Cooker
         public Rcookiemanager() : base()
         {
             _typename       = TYPENAME; 
-            WebView2        = (WebView2)App.MainWindow.MainExBrowser.Browser;
+            WebView2        = App.MainWindow.MainExBrowser.Browser;
             Dispatcher      = App.MainWindow.MainExBrowser.Dispatcher;
         }
 

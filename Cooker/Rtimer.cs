@@ -91,7 +91,7 @@ namespace Cooker
                                 "Cooker_Rtimer04"
                             );
                         }
-                        timer.Interval = (int)interval;
+                        timer.Interval = interval;
                         return true;
                     }
                 }
@@ -127,7 +127,7 @@ namespace Cooker
                             "Cooker_Rtimer04"
                         );
                     }
-                    timer.Interval = (int)interval;
+                    timer.Interval = interval;
                     return true;
                 case "StopWithException(bool)":
                     stopWithException = (Rbool)arg;

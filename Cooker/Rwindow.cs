@@ -16,7 +16,7 @@ namespace Cooker
 
         public static Rwindow GetSingleton()
         {
-            if ((object)Singleton == null)
+            if (Singleton == null)
             {
                 Singleton = new Rwindow();
             }

@@ -299,7 +299,7 @@ namespace Cooker {
 					Win32Api.SetForegroundWindow(whnd);
 				}
 				else if (sWndState == 2) {  // Minimized
-					var show = Win32Api.ShowWindow(whnd, (uint)4);
+					Win32Api.ShowWindow(whnd, 4);
 					Win32Api.SetForegroundWindow(whnd);
 				}
 

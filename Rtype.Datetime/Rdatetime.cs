@@ -108,13 +108,13 @@ public class Rdatetime : Rtype {
         case "AddMonths(int)":
             return new Rdatetime(_dt.AddMonths((Rint)argqueue.Dequeue()));
         case "AddDays(int)":
-            return new Rdatetime(_dt.AddDays(((Rint)argqueue.Dequeue())));
+            return new Rdatetime(_dt.AddDays((Rint)argqueue.Dequeue()));
         case "AddHours(int)":
-            return new Rdatetime(_dt.AddHours(((Rint)argqueue.Dequeue())));
+            return new Rdatetime(_dt.AddHours((Rint)argqueue.Dequeue()));
         case "AddMinutes(int)":
-            return new Rdatetime(_dt.AddMinutes(((Rint)argqueue.Dequeue())));
+            return new Rdatetime(_dt.AddMinutes((Rint)argqueue.Dequeue()));
         case "AddSeconds(int)":
-            return new Rdatetime(_dt.AddSeconds(((Rint)argqueue.Dequeue())));
+            return new Rdatetime(_dt.AddSeconds((Rint)argqueue.Dequeue()));
         case "Less(datetime)":
             return new Rbool(_dt < (DateTime)(Rdatetime) argqueue.Dequeue());
         case "Equal(datetime)":
@@ -122,23 +122,17 @@ public class Rdatetime : Rtype {
         case "Greater(datetime)":
             return new Rbool(_dt > (DateTime)(Rdatetime) argqueue.Dequeue());
         case "TicksDiff(datetime)":
-            DateTime dd = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rlong((_dt - dd).Ticks);
+            return new Rlong((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).Ticks);
         case "MsecDiff(datetime)":
-            DateTime dm = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rreal((_dt - dm).TotalMilliseconds);
+            return new Rreal((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).TotalMilliseconds);
         case "SecDiff(datetime)":
-            DateTime ds = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rreal((_dt - ds).TotalSeconds);
+            return new Rreal((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).TotalSeconds);
         case "MinDiff(datetime)":
-            DateTime dmin = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rreal((_dt - dmin).TotalMinutes);
+            return new Rreal((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).TotalMinutes);
         case "HourDiff(datetime)":
-            DateTime dh = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rreal((_dt - dh).TotalHours);
+            return new Rreal((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).TotalHours);
         case "DayDiff(datetime)":
-            DateTime dday = (DateTime) (Rdatetime) argqueue.Dequeue();
-            return new Rreal((_dt - dday).TotalDays);
+            return new Rreal((_dt - (DateTime)(Rdatetime) argqueue.Dequeue()).TotalDays);
 		}
 
 		return null;

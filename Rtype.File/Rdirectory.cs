@@ -9,7 +9,7 @@ public class Rdirectory : Rtype {
     public Rdirectory() { _typename = TYPENAME; }
     public Rdirectory(DirectoryInfo di) { _typename = TYPENAME; _di = di; }
 
-    new public static Rtype InstanceGetter() { return new Rdirectory(); }
+    public static Rtype InstanceGetter() { return new Rdirectory(); }
 
     public override Rtype _replica(VirtualMachine vm) { return new Rdirectory(); }
 

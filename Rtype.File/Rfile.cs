@@ -8,7 +8,7 @@ public class Rfile : Rtype {
     public Rfile() { _typename = TYPENAME; }
     public Rfile(FileInfo fi) { _typename = TYPENAME; _fi = fi; }
 
-    new public static Rtype InstanceGetter() { return new Rfile(); }
+    public static Rtype InstanceGetter() { return new Rfile(); }
 
     public override Rtype _replica(VirtualMachine vm) { return new Rfile(); }
 

@@ -152,7 +152,7 @@ public class Rjson : Rtype {
             return (new Rstring((string)val));
         }
         if (val is Codeplex.Data.DynamicJson) {
-            return ((new Rjson((Codeplex.Data.DynamicJson)val)));
+            return (new Rjson((Codeplex.Data.DynamicJson)val));
         }
         return (new Rjsonnull());
     }

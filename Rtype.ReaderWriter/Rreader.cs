@@ -76,9 +76,9 @@ public class Rreader : Rtype
 		switch (signature)
 		{
 		case "EndOfStream": // .NET プロパティ流
-			return new Rbool((bool)this._sr.EndOfStream);
+			return new Rbool(this._sr.EndOfStream);
 		case "EOF": // Rice 独自名
-			return new Rbool((bool)this._sr.EndOfStream);
+			return new Rbool(this._sr.EndOfStream);
 		}
 		return null;
 	}

@@ -81,7 +81,7 @@ public class Rwriter : Rtype
 		switch (signature)
 		{
 		case "AutoFlush": // .NET プロパティ流
-			return new Rbool((bool)this._sw.AutoFlush);
+			return new Rbool(this._sw.AutoFlush);
 		case "NewLine":
 			return new Rstring(this._sw.NewLine);
 		}
