@@ -53,7 +53,7 @@ namespace Cooker
         private Rbrowser Rbrowser = null;
         private Rjsexecutor Rjsexecutor = null;
         private string LastExecutionFileName = null;
-        private string DadFilename = null;
+        private string DroppedFileName = null;
         private RiceManager RiceManager = null;
         private bool _enableNavigation = true;
         private bool _canExecute = true;
@@ -1242,15 +1242,15 @@ namespace Cooker
                 {
                     Utility.WindowActivate(App.MainWindow);
 
-                    this.DadFilename = fileInfo.FullName;
-                    ScriptExecutor(this.DadFilename);
+                    this.DroppedFileName = fileInfo.FullName;
+                    ScriptExecutor(this.DroppedFileName);
                 }
                 else if (fileInfo.Extension.ToLower() == ".js")
                 {
                     Utility.WindowActivate(App.MainWindow);
 
-                    this.DadFilename = fileInfo.FullName;
-                    this.JavaScriptExecutor(this.DadFilename);
+                    this.DroppedFileName = fileInfo.FullName;
+                    this.JavaScriptExecutor(this.DroppedFileName);
                 }
             }
 

@@ -112,22 +112,22 @@ namespace Cooker
 			}
 			Queue<Rtype> q = new Queue<Rtype>();
 			q.Enqueue(argDic);
-			List<String> c = new List<String>();
-			List<String> es = null;
+			List<String> currentErrorMessages = new List<String>();
+			List<String> exceptionMessages = null;
 			try {
 				RiceManager rm = new RiceManager(vm);
 				rm.Invoke(HandleClass, HandlerSignature, q);
 			} catch (Exception e) {
-				es = Utility.MakeErrorMessage(e);
+				exceptionMessages = Utility.MakeErrorMessage(e);
 			} finally {
-				if (es!=null) c.AddRange(es);
+				if (exceptionMessages!=null) currentErrorMessages.AddRange(exceptionMessages);
 			}
-			if (c.Count>0) {
+			if (currentErrorMessages.Count>0) {
 				if (StopWithException) {
 					Stop();
 				}
 				ErrorMessages.Clear();
-				ErrorMessages.AddRange(c);
+				ErrorMessages.AddRange(currentErrorMessages);
 				Error = true;
 				if (ShowException) {
 					if (StopWithException) {

@@ -129,7 +129,7 @@ namespace Cooker
             {
                 Rclass r1 = null;
                 Rstring r2 = null;
-                if (Utility.ArgmentCheck(argqueue, ref r1, ref r2))
+                if (Utility.ArgumentCheck(argqueue, ref r1, ref r2))
                 {
                     var handler = new HandlerExecutor(vm, r1, (string)r2, App.AppNoticeEventManager);
                     return handler.Switch;

@@ -413,7 +413,7 @@ namespace Cooker
 			{
 				Rclass Class = null;
 				Rstring Method = null;
-				if (Utility.ArgmentCheck(argqueue, ref Class, ref Method)) {
+				if (Utility.ArgumentCheck(argqueue, ref Class, ref Method)) {
 					Regex regex = new Regex(@"^LoadCompleted\(", RegexOptions.Compiled);
 					if (regex.IsMatch(signature)) {
 						var eh = new HandlerExecutor(vm, Class, (string)Method, this.ExBrowserControl.LoadCompletedEventManager);

@@ -135,7 +135,7 @@ namespace Cooker
 
                     case "Delete()":
                         Browser.CoreWebView2.CookieManager.DeleteCookie(Cookie);
-                        await ConfirmDeletion2(Cookie);
+                        await ConfirmCookieDeletion(Cookie);
                         return new Rvoid();
 
                     case "Copy()":
@@ -147,7 +147,7 @@ namespace Cooker
         }
         //---------------------------------------------------------------------
 
-        private async System.Threading.Tasks.Task ConfirmDeletion2(CoreWebView2Cookie cwv2c)
+        private async System.Threading.Tasks.Task ConfirmCookieDeletion(CoreWebView2Cookie cwv2c)
         {
             for (; ; )
             {

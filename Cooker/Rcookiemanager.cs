@@ -186,7 +186,7 @@ namespace Cooker
                         });
                         if (task.Result)
                         {
-                            ConfirmDeletion2((CoreWebView2Cookie)argCookie);
+                            ConfirmCookieDeletion((CoreWebView2Cookie)argCookie);
                         }
                         return new Rbool(task.Result);
                     }
@@ -316,7 +316,7 @@ namespace Cooker
                 Utility.Delay(1);
             }
         }
-        private void ConfirmDeletion2(CoreWebView2Cookie cwv2c)
+        private void ConfirmCookieDeletion(CoreWebView2Cookie cwv2c)
         {
             for (; ; )
             {

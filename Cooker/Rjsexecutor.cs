@@ -310,7 +310,7 @@ namespace Cooker
             {
                 Rclass rc = null;
                 Rstring rs = null;
-                if (Utility.ArgmentCheck(argqueue, ref rc, ref rs) == true)
+                if (Utility.ArgumentCheck(argqueue, ref rc, ref rs) == true)
                 {
                     var exec = new HandlerExecutor(vm, rc, rs, ExBrowserControl.NoticeEventManager);
                     return exec.Switch;
@@ -399,8 +399,8 @@ namespace Cooker
                 else if (obj is Rstring)
                 {
                     string tmp = (Rstring)obj;
-                    var quateRegex = new Regex(@"(?<!\\)'", RegexOptions.Compiled);
-                    tmp = quateRegex.Replace(tmp, @"\'");
+                    var quoteRegex = new Regex(@"(?<!\\)'", RegexOptions.Compiled);
+                    tmp = quoteRegex.Replace(tmp, @"\'");
                     strResult += "'" + tmp + "',";
                 }
                 else if (obj is Rbool)

@@ -284,7 +284,7 @@ namespace Cooker
                             (
                                 () =>
                                 {
-                                    List<string> ERROR = null;
+                                    List<string> exceptionMessages = null;
                                     try
                                     {
                                         RiceManager rice = new RiceManager(virtualMachine);
@@ -292,11 +292,11 @@ namespace Cooker
                                     }
                                     catch(Exception exception)
                                     {                                     
-                                        ERROR = Utility.MakeErrorMessage(exception);
+                                        exceptionMessages = Utility.MakeErrorMessage(exception);
                                     }
                                     finally
                                     {
-                                        if (ERROR != null) currentErrorMessages.AddRange(ERROR);
+                                        if (exceptionMessages != null) currentErrorMessages.AddRange(exceptionMessages);
                                     }
                                     if (currentErrorMessages.Count>0)
                                     {

@@ -71,7 +71,7 @@ namespace Cooker
 
             Rclass r1 = null;
             Rstring r2 = null;
-            if (manager != null && Utility.ArgmentCheck(argqueue, ref r1, ref r2))
+            if (manager != null && Utility.ArgumentCheck(argqueue, ref r1, ref r2))
             {
                 var handler = new HandlerExecutor(vm, r1, (string)r2, manager);
                 return handler.Switch;

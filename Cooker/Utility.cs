@@ -221,15 +221,15 @@ namespace Cooker {
 				};
 		}
 
-		public static bool ArgmentCheck(Queue<Rtype> argqueue, ref Rclass handlClass, ref Rstring handlerSignature) {
+		public static bool ArgumentCheck(Queue<Rtype> argqueue, ref Rclass handleClass, ref Rstring handlerSignature) {
 			if(argqueue.Count != 2) {
 				return false;
 			}
 			else {
-				var objHandlrClass = argqueue.Dequeue();
+				var handleClassRtype = argqueue.Dequeue();
 				var handlerSignatureRtype = argqueue.Dequeue();
-				if (objHandlrClass is Rclass hc && handlerSignatureRtype is Rstring hs) {
-					handlClass = hc;
+				if (handleClassRtype is Rclass hc && handlerSignatureRtype is Rstring hs) {
+					handleClass = hc;
 					handlerSignature = hs;
 					return true;
 				}
@@ -270,10 +270,10 @@ namespace Cooker {
 		}
 
 		static int GetWindowState(IntPtr whnd) {
-			var session = new WINDOWPLACEMENT();
-			session.length = Marshal.SizeOf(session);
-			Win32Api.GetWindowPlacement(whnd, ref session);
-			return session.showCmd;
+			var placement = new WINDOWPLACEMENT();
+			placement.length = Marshal.SizeOf(placement);
+			Win32Api.GetWindowPlacement(whnd, ref placement);
+			return placement.showCmd;
 		}
 
 		static IntPtr GetWindowHandle(MainWindow mw) {
@@ -309,14 +309,14 @@ namespace Cooker {
 
 		public static void SetClipboardText(string text, VirtualMachine vm = null) {
 			App.MainWindow.Dispatcher.Invoke(() => {
-				var ms = DateTime.Now;
+				var start = DateTime.Now;
 				while (true) {
 					try {
 						Clipboard.SetText(text);
 						break;
 					}
 					catch {
-						if ((DateTime.Now - ms).TotalMilliseconds > AppStatus.ClipboardTimeOut) {
+						if ((DateTime.Now - start).TotalMilliseconds > AppStatus.ClipboardTimeOut) {
 							if (vm != null) {
 								throw vm.GetRtypeException(RiceManager.GetMessage("Cooker_CLIPBOARDTimeOut"), "Cooker_CLIPBOARDTimeOut");
 							}
