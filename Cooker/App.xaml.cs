@@ -362,16 +362,16 @@ namespace Cooker
                 }
             }
 
-            DirectoryInfo output = new DirectoryInfo(AppStatus.JavaScriptStoragePath);
-            if (output.Exists == false)
+            DirectoryInfo storage = new DirectoryInfo(AppStatus.JavaScriptStoragePath);
+            if (storage.Exists == false)
             {
-                output.Create();
+                storage.Create();
             }
 
-            DirectoryInfo output1 = new DirectoryInfo(AppStatus.HtmlsPath);
-            if (output1.Exists == false)
+            DirectoryInfo htmls = new DirectoryInfo(AppStatus.HtmlsPath);
+            if (htmls.Exists == false)
             {
-                output1.Create();
+                htmls.Create();
             }
 
             CreateWebView2Environment(AppStatus.CachePath, AppStatus.AdditionalBrowserArguments);
