@@ -9,7 +9,7 @@ using static Cooker.Tests.Script;
 
 namespace Cooker.Tests
 {
-    // Jobs 16-19: Cooker's built-in classes that need no window, registered as App.Main registers them.
+    // Cooker's built-in classes that need no window, registered as App.Main registers them.
     public class BuiltInTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using static Cooker.Tests.Script;
 
 namespace Cooker.Tests
 {
-    // Jobs 20-26: the embedded-class libraries, loaded from dlls/ and used from a .cook script.
+    // The embedded-class libraries, loaded from dlls/ and used from a .cook script.
     public class LibraryTests
     {
         [Fact]
