@@ -157,15 +157,14 @@ namespace Cooker
 
         private void SetClipboardImage(BitmapSource bmpsrc, VirtualMachine vm)
         {
-            DateTime st = DateTime.Now;
+            DateTime start = DateTime.Now;
 
             while (true) {
                 try {
                     Clipboard.SetImage(bmpsrc);
                 }
                 catch {
-                    var et = DateTime.Now;
-                    if ((et - st).TotalMilliseconds > AppStatus.ClipboardTimeOut) {
+                    if ((DateTime.Now - start).TotalMilliseconds > AppStatus.ClipboardTimeOut) {
                         throw vm.GetRtypeException(
                             RiceManager.GetMessage("Cooker_CLIPBOARDTimeOut"),
                             "Cooker_CLIPBOARDTimeOut");

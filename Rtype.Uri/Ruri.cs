@@ -88,8 +88,7 @@ public class Ruri: Rtype
             case "Host":
                 return new Rstring(_uri.Host);
             case "HostNameType":
-                UriHostNameType uhtn = _uri.HostNameType;
-                return new Rstring(uhtn.ToString());
+                return new Rstring(_uri.HostNameType.ToString());
             case "IsAbsoluteUri":
                 return new Rbool(_uri.IsAbsoluteUri);
             case "IsDefaultPort":
