@@ -86,7 +86,7 @@ public class Rencoder : Rtype
                     Dictionary<string, Rtype> ret = new Dictionary<string, Rtype>();
                     foreach (string k in nvs)
                     {
-                        ret.Add(k, new Rstring(nvs[k]));
+                        ret.Add(k ?? "", new Rstring(nvs[k]));
                     }
                     return new Rdictionary(ret, "string", true);
                 }
@@ -99,7 +99,7 @@ public class Rencoder : Rtype
                     Dictionary<string, Rtype> ret = new Dictionary<string, Rtype>();
                     foreach (string k in nvs)
                     {
-                        ret.Add(k, new Rstring(nvs[k]));
+                        ret.Add(k ?? "", new Rstring(nvs[k]));
                     }
                     return new Rdictionary(ret, "string", true);
                 }

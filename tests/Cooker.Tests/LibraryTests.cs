@@ -61,6 +61,7 @@ d.sjisBack = e.UrlDecode(d.sjis, ""shift_jis"");
 d.js = e.JavaScriptStringEncode(""say \""hi\"""", true);
 dictionary{string} q = e.ParseQueryString(""a=1&b=x%20y"");
 d.q = q;
+d.flag = e.ParseQueryString(""q=miso&debug"");
 return d;"));
             Assert.Equal("&lt;a href=&quot;x&quot;&gt;&amp;&lt;/a&gt;", Text(d["html"]));
             Assert.Equal("<a href=\"x\">&</a>", Text(d["htmlBack"]));
@@ -69,6 +70,7 @@ return d;"));
             Assert.Equal("\"say \\\"hi\\\"\"", Text(d["js"]));
             Assert.Equal("dictionary{string}", d["q"].TypeName);
             Assert.Equal("x y", Text(Entries(d["q"])["b"]));
+            Assert.Equal("debug", Text(Entries(d["flag"])[""]));
         }
 
         [Fact]
