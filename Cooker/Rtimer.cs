@@ -5,13 +5,14 @@ using System.Timers;
 using System.Windows;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
+using System.Runtime.CompilerServices;
 
 namespace Cooker
 {
     public class Rtimer : Rtype
     {
         public const string TYPENAME = "timer";
-        private System.Timers.Timer timer;
+        private System.Timers.Timer timer = new System.Timers.Timer(1);
         private Rclass handleClass = null;
         private string handlerSignature = string.Empty;
         private VirtualMachine virtualMachine = null;
@@ -20,6 +21,7 @@ namespace Cooker
         public Task currentTask;
         private bool error = false;
         private List<string> errorMessagesForGetter = new List<string>();
+        private readonly object errorMessagesLock = new object();
         private bool stopWithException = true;
         private bool showException = true;
         public Rtimer()
@@ -171,6 +173,7 @@ namespace Cooker
                     return handleClass;
                 case "ErrorMessages":
                     List<Rtype> s1 = new List<Rtype>();
+                    lock (errorMessagesLock)
                     foreach (string s in errorMessagesForGetter)
                     {
                         s1.Add(new Rstring(s));
@@ -196,7 +199,7 @@ namespace Cooker
                         timer.Elapsed += Timer_Tick;
                         oneShot = false;
                         error = false;
-                        errorMessagesForGetter.Clear();
+                        lock (errorMessagesLock) errorMessagesForGetter.Clear();
                         timer.Start();
                     }
                     return new Rvoid();
@@ -207,7 +210,7 @@ namespace Cooker
                         timer.Elapsed += Timer_Tick;
                         oneShot = true;
                         error = false;
-                        errorMessagesForGetter.Clear();
+                        lock (errorMessagesLock) errorMessagesForGetter.Clear();
                         timer.Start();
                     }
                     return new Rvoid();
@@ -219,7 +222,7 @@ namespace Cooker
                     {
                         Stop();
                         timer.Dispose();
-                        timer = null;
+                        timer = new System.Timers.Timer(1);
                         handleClass = null;
                         handlerSignature = string.Empty;
                         virtualMachine = null;
@@ -260,9 +263,10 @@ namespace Cooker
             );
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Timer_Tick(object sender, ElapsedEventArgs e)
         {
-            if ( (currentTask!=null) && !currentTask.IsCompleted)
+            if (!timer.Enabled || (currentTask!=null) && !currentTask.IsCompleted)
             {
                 return;
             }
@@ -301,12 +305,15 @@ namespace Cooker
                                     if (currentErrorMessages.Count>0)
                                     {
                                         if (stopWithException) Stop();
+                                        lock (errorMessagesLock)
+                                        {
                                         errorMessagesForGetter.Clear();
                                         errorMessagesForGetter.AddRange(currentErrorMessages);
+                                        }
                                         error = true;
                                         if (showException)
                                         {
-                                            if(stopWithException)
+                                            if(stopWithException) lock (errorMessagesLock)
                                             {
                                                 errorMessagesForGetter.Add("");
                                                 errorMessagesForGetter.Add(RiceManager.GetMessage("Cooker_Rtimer02"));
@@ -316,7 +323,7 @@ namespace Cooker
                                     }
                                     else
                                     {
-                                        errorMessagesForGetter.Clear();
+                                        lock (errorMessagesLock) errorMessagesForGetter.Clear();
                                         error = false;
                                     }
                             }
