@@ -126,11 +126,13 @@ namespace Cooker
 				if (StopWithException) {
 					Stop();
 				}
+				lock (ErrorMessages) {
 				ErrorMessages.Clear();
 				ErrorMessages.AddRange(currentErrorMessages);
+				}
 				Error = true;
 				if (ShowException) {
-					if (StopWithException) {
+					if (StopWithException) lock (ErrorMessages) {
 						ErrorMessages.Add("");
 						ErrorMessages.Add(
 							RiceManager.GetMessage("Cooker_HandlerExecutor02"));
@@ -140,7 +142,7 @@ namespace Cooker
 					mm.ShowModal(true, MessageBoxImage.Warning, "");
 				}
 			} else {
-				ErrorMessages.Clear();
+				lock (ErrorMessages) ErrorMessages.Clear();
 				Error = false;
 			}
 			NowRunningFlag = false;

@@ -91,6 +91,7 @@ namespace Cooker
                     return Executor.HandleClass;
                 case "ErrorMessages":
                     List<Rtype> s1 = new List<Rtype>();
+                    lock (Executor.ErrorMessages)
                     foreach (string s in Executor.ErrorMessages)
                     {
                         s1.Add(new Rstring(s));
@@ -111,12 +112,12 @@ namespace Cooker
             {
                 case "Start()":
                     Executor.Error = false;
-                    Executor.ErrorMessages.Clear();
+                    lock (Executor.ErrorMessages) Executor.ErrorMessages.Clear();
                     Executor.Start();
                     return new Rvoid();
                 case "OneShot()":
                     Executor.Error = false;
-                    Executor.ErrorMessages.Clear();
+                    lock (Executor.ErrorMessages) Executor.ErrorMessages.Clear();
                     Executor.OneShot();
                     return new Rvoid();
                 case "Stop()":
