@@ -15,24 +15,24 @@ namespace Cooker
 		private Task CurrentTask = null;
 		public void Attach(HandlerExecutor Executor)
 		{
-			if (!HandlerExecutors.Contains(Executor)) {
-				HandlerExecutors.Add(Executor);
-				if (HandlerExecutors.Count == 1) {
-					App.MainWindow.Dispatcher.Invoke(() => {
+			App.MainWindow.Dispatcher.Invoke(() => {
+				if (!HandlerExecutors.Contains(Executor)) {
+					HandlerExecutors.Add(Executor);
+					if (HandlerExecutors.Count == 1) {
 						App.MainWindow.Activated += EventHandler;
-					});
+					}
 				}
-			}
+			});
 		}
 		public void Detach(HandlerExecutor Executor)
 		{
-			HandlerExecutors.Remove(Executor);
-			if (HandlerExecutors.Count == 0) {
-				App.MainWindow.Dispatcher.Invoke(() => {
+			App.MainWindow.Dispatcher.Invoke(() => {
+				HandlerExecutors.Remove(Executor);
+				if (HandlerExecutors.Count == 0) {
 					App.MainWindow.Activated -= EventHandler;
-				});
-				CurrentTask = null;
-			}
+					CurrentTask = null;
+				}
+			});
 		}
 		public void DetachAll()
 		{
@@ -50,8 +50,9 @@ namespace Cooker
 			if ((CurrentTask != null) && !CurrentTask.IsCompleted) {
 				return;
 			} else {
+				var executors = HandlerExecutors.ToList();
 				CurrentTask = Task.Run(() => {
-					foreach (var x in HandlerExecutors.ToList()) {
+					foreach (var x in executors) {
 						var args = new Dictionary<String, Rtype>()
 						{
 							{"Sender", Rwindow.GetSingleton()},

@@ -13,27 +13,33 @@ namespace Cooker
 		private Task CurrentTask = null;
 		public void Attach(HandlerExecutor Executor)
 		{
-			if (!HandlerExecutors.Contains(Executor)) {
-				HandlerExecutors.Add(Executor);
-				if (HandlerExecutors.Count == 1) {
-					App.NoticeEventDelegate += EventHandler;
+			lock (HandlerExecutors) {
+				if (!HandlerExecutors.Contains(Executor)) {
+					HandlerExecutors.Add(Executor);
+					if (HandlerExecutors.Count == 1) {
+						App.NoticeEventDelegate += EventHandler;
+					}
 				}
 			}
 		}
 		public void Detach(HandlerExecutor Executor)
 		{
-			HandlerExecutors.Remove(Executor);
-			if (HandlerExecutors.Count == 0) {
-				App.NoticeEventDelegate -= EventHandler;
-				CurrentTask = null;
+			lock (HandlerExecutors) {
+				HandlerExecutors.Remove(Executor);
+				if (HandlerExecutors.Count == 0) {
+					App.NoticeEventDelegate -= EventHandler;
+					CurrentTask = null;
+				}
 			}
 		}
 		public void DetachAll()
 		{
-			foreach (var x in HandlerExecutors) {
-				x.Stop();
+			lock (HandlerExecutors) {
+				foreach (var x in HandlerExecutors) {
+					x.Stop();
+				}
+				HandlerExecutors.Clear();
 			}
-			HandlerExecutors.Clear();
 			App.NoticeEventDelegate -= EventHandler;
 			CurrentTask = null;
 		}
@@ -43,7 +49,9 @@ namespace Cooker
 				return;
 			} else {
 				CurrentTask = Task.Run(() => {
-					foreach (var x in HandlerExecutors.ToList()) {
+					List<HandlerExecutor> executors;
+					lock (HandlerExecutors) executors = HandlerExecutors.ToList();
+					foreach (var x in executors) {
 						var args = new Dictionary<String, Rtype>()
 						{
 							{"Sender", Rapplication.GetSingleton()},

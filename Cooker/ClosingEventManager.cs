@@ -15,24 +15,24 @@ namespace Cooker
 		private Task CurrentTask = null;
 		public void Attach(HandlerExecutor Executor)
 		{
-			if (!HandlerExecutors.Contains(Executor)) {
-				HandlerExecutors.Add(Executor);
-				if (HandlerExecutors.Count == 1) {
-					App.MainWindow.Dispatcher.Invoke(() => {
+			App.MainWindow.Dispatcher.Invoke(() => {
+				if (!HandlerExecutors.Contains(Executor)) {
+					HandlerExecutors.Add(Executor);
+					if (HandlerExecutors.Count == 1) {
 						App.MainWindow.Closing += EventHandler;
-					});
+					}
 				}
-			}
+			});
 		}
 		public void Detach(HandlerExecutor Executor)
 		{
-			HandlerExecutors.Remove(Executor);
-			if (HandlerExecutors.Count == 0) {
-				App.MainWindow.Dispatcher.Invoke(() => {
+			App.MainWindow.Dispatcher.Invoke(() => {
+				HandlerExecutors.Remove(Executor);
+				if (HandlerExecutors.Count == 0) {
 					App.MainWindow.Closing -= EventHandler;
-				});
-				CurrentTask = null;
-			}
+					CurrentTask = null;
+				}
+			});
 		}
 		public void DetachAll()
 		{
@@ -56,9 +56,10 @@ namespace Cooker
 					App.MainWindow.Closing -= EventHandler;
 					App.MainWindow.Closing += EventHandlerForCancel;
 				});
+				var executors = HandlerExecutors.ToList();
 				CurrentTask = Task.Run(() => {
 					cancel = false;
-					foreach (var x in HandlerExecutors.ToList()) {
+					foreach (var x in executors) {
 						var args = new Dictionary<String, Rtype>()
 						{
 							{"Sender", Rwindow.GetSingleton()},
@@ -86,7 +87,7 @@ namespace Cooker
 			cea.Cancel = cancel;
 			App.MainWindow.Dispatcher.Invoke(() => {
 				App.MainWindow.Closing -= EventHandlerForCancel;
-				App.MainWindow.Closing += EventHandler;
+				if (HandlerExecutors.Count > 0) App.MainWindow.Closing += EventHandler;
 			});
 		}
 	}

@@ -22,24 +22,24 @@ namespace Cooker
 		}
 		public void Attach(HandlerExecutor Executor)
 		{
-			if (!HandlerExecutors.Contains(Executor)) {
-				HandlerExecutors.Add(Executor);
-				if (HandlerExecutors.Count == 1) {
-					Browser.Dispatcher.Invoke(() => {
+			Browser.Dispatcher.Invoke(() => {
+				if (!HandlerExecutors.Contains(Executor)) {
+					HandlerExecutors.Add(Executor);
+					if (HandlerExecutors.Count == 1) {
 						Browser.NavigationCompleted += EventHandler;
-					});
+					}
 				}
-			}
+			});
 		}
 		public void Detach(HandlerExecutor Executor)
 		{
-			HandlerExecutors.Remove(Executor);
-			if (HandlerExecutors.Count == 0) {
-				Browser.Dispatcher.Invoke(() => {
+			Browser.Dispatcher.Invoke(() => {
+				HandlerExecutors.Remove(Executor);
+				if (HandlerExecutors.Count == 0) {
 					Browser.NavigationCompleted -= EventHandler;
-				});
-				CurrentTask = null;
-			}
+					CurrentTask = null;
+				}
+			});
 		}
 		public void DetachAll()
 		{
@@ -58,8 +58,9 @@ namespace Cooker
 			if ((CurrentTask != null) && !CurrentTask.IsCompleted) {
 				return;
 			} else {
+				var executors = HandlerExecutors.ToList();
 				CurrentTask = Task.Run(() => {
-					foreach (var x in HandlerExecutors.ToList()) {
+					foreach (var x in executors) {
 						Dictionary<String, Rtype> args = null;
 						Browser.Dispatcher.Invoke(() => {   
 							args = new Dictionary<String, Rtype>()

@@ -23,24 +23,24 @@ namespace Cooker
 		}
 		public void Attach(HandlerExecutor Executor)
 		{
-			if (!HandlerExecutors.Contains(Executor)) {
-				HandlerExecutors.Add(Executor);
-				if (HandlerExecutors.Count == 1) {
-					Browser.Dispatcher.Invoke(() => {
+			Browser.Dispatcher.Invoke(() => {
+				if (!HandlerExecutors.Contains(Executor)) {
+					HandlerExecutors.Add(Executor);
+					if (HandlerExecutors.Count == 1) {
 						Browser.NavigationStarting += EventHandler;
-					});
+					}
 				}
-			}
+			});
 		}
 		public void Detach(HandlerExecutor Executor)
 		{
-			HandlerExecutors.Remove(Executor);
-			if (HandlerExecutors.Count == 0) {
-				Browser.Dispatcher.Invoke(() => {
+			Browser.Dispatcher.Invoke(() => {
+				HandlerExecutors.Remove(Executor);
+				if (HandlerExecutors.Count == 0) {
 					Browser.NavigationStarting -= EventHandler;
-				});
-				CurrentTask = null;
-			}
+					CurrentTask = null;
+				}
+			});
 		}
 		public void DetachAll()
 		{
@@ -67,9 +67,10 @@ namespace Cooker
 					Browser.NavigationStarting -= EventHandler;
 					Browser.NavigationStarting += EventHandlerForCancel;
 				});
+				var executors = HandlerExecutors.ToList();
 				CurrentTask = Task.Run(() => {
 					cancel = false;
-					foreach (var x in HandlerExecutors.ToList()) {
+					foreach (var x in executors) {
 						Dictionary<String, Rtype> args = null;
 						Browser.Dispatcher.Invoke(() => {   
 							args = new Dictionary<String, Rtype>()
@@ -100,7 +101,7 @@ namespace Cooker
 			cea.Cancel = cancel;
 			Browser.Dispatcher.Invoke(() => {
 				Browser.NavigationStarting -= EventHandlerForCancel;
-				Browser.NavigationStarting += EventHandler;
+				if (HandlerExecutors.Count > 0) Browser.NavigationStarting += EventHandler;
 			});
 		}
 	}
