@@ -154,6 +154,7 @@ namespace Cooker
                 var lc = await Browser.CoreWebView2.CookieManager.GetCookiesAsync(null);
                 if (0 == lc.Count) return;
                     
+                bool deleted = true;
                 foreach (var cookie in lc)
                 {
                     if (
@@ -162,11 +163,12 @@ namespace Cooker
                         (cwv2c.Name   == cookie.Name  )
                         )
                     {
-                        Utility.Delay(1);
-                        continue;
+                        deleted = false;
+                        break;
                     }
                 }
-                return;
+                if (deleted) return;
+                Utility.Delay(1);
             }
         }
     }
