@@ -49,7 +49,7 @@ namespace Cooker
 
 		public override Rtype _replica(VirtualMachine vm)
 		{
-			return App.MainWindow.MainExBrowser.GetRbrowser();
+			return this.ExBrowserControl.GetRbrowser();
 		}
 
 		public override Rbool Fitted(VirtualMachine vm)

@@ -39,7 +39,7 @@ namespace Cooker
 
         public override Rtype _replica(VirtualMachine vm)
         {
-            return App.MainWindow.MainExBrowser.GetRjsexecutor();
+            return ExBrowserControl.GetRjsexecutor();
         }
 
         public override Rbool Fitted(VirtualMachine vm)
@@ -282,7 +282,7 @@ namespace Cooker
                             pair.First = new Rstring("long");
                             pair.Second = new Rlong(tmpLong);
                         }
-                        else if (double.TryParse(arg, out double tmpDouble))
+                        else if (double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double tmpDouble))
                         {
                             pair.First = new Rstring("real");
                             pair.Second = new Rreal(tmpDouble);
@@ -292,7 +292,7 @@ namespace Cooker
                             pair.First = new Rstring("bool");
                             pair.Second = new Rbool(tmpBool);
                         }
-                        else if (arg.StartsWith("\"") && arg.EndsWith("\""))
+                        else if (arg.Length > 1 && arg.StartsWith("\"") && arg.EndsWith("\""))
                         {
                             pair.First = new Rstring("string");
                             pair.Second = new Rstring(arg.Substring(1, arg.Length - 2));
@@ -394,13 +394,12 @@ namespace Cooker
                 else if (obj is Rreal)
                 {
                     double tmp = (Rreal)obj;
-                    strResult += tmp.ToString() + ",";
+                    strResult += tmp.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
                 }
                 else if (obj is Rstring)
                 {
                     string tmp = (Rstring)obj;
-                    var quoteRegex = new Regex(@"(?<!\\)'", RegexOptions.Compiled);
-                    tmp = quoteRegex.Replace(tmp, @"\'");
+                    tmp = System.Web.HttpUtility.JavaScriptStringEncode(tmp);
                     strResult += "'" + tmp + "',";
                 }
                 else if (obj is Rbool)
