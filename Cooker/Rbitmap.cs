@@ -63,14 +63,14 @@ namespace Cooker
                         u = uri.AbsoluteUri;
                     }
 
-                    WebClient wc = new WebClient();
-                    Stream sm = wc.OpenRead(u);
-                    MemoryStream ms = new MemoryStream();
-                    sm.CopyTo(ms);
-                    ms.Position = 0;
-                    _bmp = new Bitmap(ms);
-                    sm.Dispose();
-                    wc.Dispose();
+                    using (WebClient wc = new WebClient())
+                    using (Stream sm = wc.OpenRead(u))
+                    {
+                        MemoryStream ms = new MemoryStream();
+                        sm.CopyTo(ms);
+                        ms.Position = 0;
+                        _bmp = new Bitmap(ms);
+                    }
                     return true;
 
                 case "bitmap(bitmap)":

@@ -105,10 +105,12 @@ namespace Cooker
                     {
                         string tableName = (Rstring)argqueue.Dequeue();
                         string sqlText = "select count(*) from sqlite_master where type='table' and name=@name;";
-                        SQLiteCommand command = new SQLiteCommand(sqlText, connection);
-                        command.Parameters.AddWithValue("@name", tableName);
-                        long count = (long)command.ExecuteScalar();
-                        command.Dispose();
+                        long count;
+                        using (SQLiteCommand command = new SQLiteCommand(sqlText, connection))
+                        {
+                            command.Parameters.AddWithValue("@name", tableName);
+                            count = (long)command.ExecuteScalar();
+                        }
                         if (count == 1)
                         {
                             return new Rbool(true);
@@ -129,9 +131,10 @@ namespace Cooker
                         {
                             fields = fields.Substring(0, fields.Length - 2);
                         }
-                        SQLiteCommand command = new SQLiteCommand("create table " + tableName + " (" + fields + ");", connection);
-                        command.ExecuteNonQuery();
-                        command.Dispose();
+                        using (SQLiteCommand command = new SQLiteCommand("create table " + tableName + " (" + fields + ");", connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
 
                         return new Rvoid();
                     }
@@ -139,9 +142,10 @@ namespace Cooker
                 case "DropTable(string)":
                     {
                         string tableName = (Rstring)argqueue.Dequeue();
-                        SQLiteCommand command = new SQLiteCommand("drop table " + tableName + ";", connection);
-                        command.ExecuteNonQuery();
-                        command.Dispose();
+                        using (SQLiteCommand command = new SQLiteCommand("drop table " + tableName + ";", connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
 
                         return new Rvoid();
                     }
@@ -150,9 +154,10 @@ namespace Cooker
                     {
                         string oldName = (Rstring)argqueue.Dequeue();
                         string newName = (Rstring)argqueue.Dequeue();
-                        SQLiteCommand command = new SQLiteCommand("alter table " + oldName + " rename to " + newName + ";", connection);
-                        command.ExecuteNonQuery();
-                        command.Dispose();
+                        using (SQLiteCommand command = new SQLiteCommand("alter table " + oldName + " rename to " + newName + ";", connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
 
                         return new Rvoid();
                     }
@@ -171,10 +176,12 @@ namespace Cooker
                         {
                             command = new SQLiteCommand("create table " + newName + " as select * from " + oldName + " where 0 > 1;", connection);
                         }
-                        command.Parameters.AddWithValue("@oldname", oldName);
-                        command.Parameters.AddWithValue("@newname", newName);
-                        command.ExecuteNonQuery();
-                        command.Dispose();
+                        using (command)
+                        {
+                            command.Parameters.AddWithValue("@oldname", oldName);
+                            command.Parameters.AddWithValue("@newname", newName);
+                            command.ExecuteNonQuery();
+                        }
 
                         return new Rvoid();
                     }
@@ -184,9 +191,10 @@ namespace Cooker
                         string tableName = (Rstring)argqueue.Dequeue();
                         string fieldName = (Rstring)argqueue.Dequeue();
                         string fieldTypeName = (Rstring)argqueue.Dequeue();
-                        SQLiteCommand command = new SQLiteCommand("alter table " + tableName + " add column " + fieldName + " " + fieldTypeName + ";", connection);
-                        command.ExecuteNonQuery();
-                        command.Dispose();
+                        using (SQLiteCommand command = new SQLiteCommand("alter table " + tableName + " add column " + fieldName + " " + fieldTypeName + ";", connection))
+                        {
+                            command.ExecuteNonQuery();
+                        }
 
                         return new Rvoid();
                     }

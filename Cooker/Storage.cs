@@ -21,9 +21,10 @@ namespace Cooker
 
             try
             {
-                var sw = new System.IO.StreamWriter( MakeFilePath(filename), append, System.Text.Encoding.UTF8);
-                sw.Write(data);
-                sw.Dispose();
+                using (var sw = new System.IO.StreamWriter( MakeFilePath(filename), append, System.Text.Encoding.UTF8))
+                {
+                    sw.Write(data);
+                }
             }
             catch (Exception exc)
             {
@@ -41,9 +42,10 @@ namespace Cooker
             }
             try
             {
-                var sr = new System.IO.StreamReader(MakeFilePath(filename), System.Text.Encoding.UTF8);
-                rc = sr.ReadToEnd();
-                sr.Dispose();
+                using (var sr = new System.IO.StreamReader(MakeFilePath(filename), System.Text.Encoding.UTF8))
+                {
+                    rc = sr.ReadToEnd();
+                }
             }
             catch (Exception exc)
             {
