@@ -322,18 +322,18 @@ namespace Cooker
                             this.LastExecutionFileName = filename;
                         }
 
-                        this.RiceManager = new RiceManager(filename);
+                        var riceManager = this.RiceManager = new RiceManager(filename);
 
 
-                        if (this.RiceManager.IsOpenMethodOfMain("start(browser)"))
+                        if (riceManager.IsOpenMethodOfMain("start(browser)"))
                         {
                             Queue<Rtype> args = new Queue<Rtype>();
                             args.Enqueue(this.GetRbrowser());
-                            this.RiceManager.Invoke("start(browser)", args);
+                            riceManager.Invoke("start(browser)", args);
                         }
                         else
                         {
-                            this.RiceManager.Invoke("start()", new Queue<Rtype>());
+                            riceManager.Invoke("start()", new Queue<Rtype>());
                         }
                     }
                     catch (Exception e)
