@@ -127,8 +127,8 @@ namespace Cooker
 					Stop();
 				}
 				lock (ErrorMessages) {
-				ErrorMessages.Clear();
-				ErrorMessages.AddRange(currentErrorMessages);
+					ErrorMessages.Clear();
+					ErrorMessages.AddRange(currentErrorMessages);
 				}
 				Error = true;
 				if (ShowException) {

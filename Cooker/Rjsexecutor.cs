@@ -1,9 +1,11 @@
 using Rice;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Web;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace Cooker
@@ -282,7 +284,7 @@ namespace Cooker
                             pair.First = new Rstring("long");
                             pair.Second = new Rlong(tmpLong);
                         }
-                        else if (double.TryParse(arg, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double tmpDouble))
+                        else if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double tmpDouble))
                         {
                             pair.First = new Rstring("real");
                             pair.Second = new Rreal(tmpDouble);
@@ -394,12 +396,12 @@ namespace Cooker
                 else if (obj is Rreal)
                 {
                     double tmp = (Rreal)obj;
-                    strResult += tmp.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+                    strResult += tmp.ToString(CultureInfo.InvariantCulture) + ",";
                 }
                 else if (obj is Rstring)
                 {
                     string tmp = (Rstring)obj;
-                    tmp = System.Web.HttpUtility.JavaScriptStringEncode(tmp);
+                    tmp = HttpUtility.JavaScriptStringEncode(tmp);
                     strResult += "'" + tmp + "',";
                 }
                 else if (obj is Rbool)

@@ -307,8 +307,8 @@ namespace Cooker
                                         if (stopWithException) Stop();
                                         lock (errorMessagesLock)
                                         {
-                                        errorMessagesForGetter.Clear();
-                                        errorMessagesForGetter.AddRange(currentErrorMessages);
+                                            errorMessagesForGetter.Clear();
+                                            errorMessagesForGetter.AddRange(currentErrorMessages);
                                         }
                                         error = true;
                                         if (showException)
